@@ -61,9 +61,8 @@ namespace Wave
 
             double[] v = new double[sz + 1];
             double f = 0;
-            // Unlike CreateAWeight, the step is freq / sz rather than freq / 2 / sz. Bin i
-            // therefore maps to i * freq / sz Hz.
-            double df = (double)freq / (double)sz;
+            // As in CreateAWeight, bin i maps to i * freq / 2 / sz Hz.
+            double df = (double)freq / 2 / (double)sz;
             for (int i = 0; i < sz+1; i++)
             {
                 // Converts dB to linear amplitude. Beyond the last contour point the spline
@@ -236,11 +235,10 @@ namespace Wave
             }
 
             {
-                // The loops run to GetUpperBound, which is the last index, so the final row and
-                // column are not rescaled.
+                // The loops run up to GetUpperBound, which is the last index.
                 double v = Math.Pow(10, -7.5);
-                for (int i = 0; i < res.GetUpperBound(0); i++)
-                    for (int j = 0; j < res.GetUpperBound(1); j++)
+                for (int i = 0; i <= res.GetUpperBound(0); i++)
+                    for (int j = 0; j <= res.GetUpperBound(1); j++)
                     {
                         // Applies the window amplitude factor and the overlap factor before
                         // converting to dB.
@@ -264,8 +262,8 @@ namespace Wave
 
             if (bColor)
             {
-                for (int i = 0; i < res.GetUpperBound(0); i++)
-                    for (int j = 0; j < res.GetUpperBound(1); j++)
+                for (int i = 0; i <= res.GetUpperBound(0); i++)
+                    for (int j = 0; j <= res.GetUpperBound(1); j++)
                     {
                         // Maps the range minZ..maxZ onto 0..4096 for the colour map. Values below
                         // minZ clamp to 0, and values above maxZ are not capped. For example, with
@@ -384,8 +382,8 @@ namespace Wave
 
             if (bColor)
             {
-                for (int i = 0; i < res.GetUpperBound(0); i++)
-                    for (int j = 0; j < res.GetUpperBound(1); j++)
+                for (int i = 0; i <= res.GetUpperBound(0); i++)
+                    for (int j = 0; j <= res.GetUpperBound(1); j++)
                     {
                         double val = res[i, j];
                         val = (val - minZ) / (maxZ - minZ);
@@ -645,11 +643,10 @@ namespace Wave
                 sum += diff;
                 diffFrqLvl[i] = Math.Abs(oneStep1[i] - oneStep2[i]);
             }
-            // sig is overwritten here with the magnitude of the difference. The sum of oneStep1
-            // squared above is discarded.
-            sig = Math.Sqrt(sum) * 2;
+            // sig is the reference's level; dbFS is the level of the difference.
+            sig = Math.Sqrt(sig) * 2;
             
-            double dbFS = 20 * Math.Log10(sig);
+            double dbFS = 20 * Math.Log10(Math.Sqrt(sum) * 2);
             // Maps the difference level onto the range 0..100 for the ISO weight blend. For
             // example, -40 dBFS gives 60, and anything below -100 dB gives 0.
             dbFS = Math.Abs(dbFS);

@@ -62,14 +62,14 @@ namespace Wave
                     }
                 }
                 // The -0.691 offset converts the mean square into LUFS. A zero sum gives
-                // -Infinity, not NaN, so only 0/0 is caught here.
+                // -Infinity, which is caught with NaN below.
                 var final = -0.691 + 10.0 * Math.Log10(sum / (double)count);
                 momentary[kj] = final;
                 // Linear powers are kept so that gated averages can be taken in the power domain
                 // rather than in dB.
                 lLUFs[kj] = sum / (double)count;
                 
-                if (double.IsNaN(momentary[kj]))
+                if (double.IsNaN(momentary[kj]) || double.IsInfinity(momentary[kj]))
                     momentary[kj] = -144;
 
                 kj++;
@@ -146,8 +146,8 @@ namespace Wave
             double integratedLoudness = -0.691
                 + 10.0 * Math.Log10(integratedLoudnessPower / (double)count2);
 
-            // An infinite result is reported as -300, but a NaN result passes through unchanged.
-            if (double.IsInfinity(integratedLoudness))
+            // An infinite or NaN result (no block passed the gates) is reported as -300.
+            if (double.IsInfinity(integratedLoudness) || double.IsNaN(integratedLoudness))
                 return -300;
 
             return integratedLoudness;
