@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using NAudio.Wave;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;
@@ -44,6 +45,7 @@ namespace Wave
         internal CustomProgressBar status;
         internal WavePlotSetup waveSetup;
         internal SpectrumSetup spectrumSetup;
+        internal ToolStripMenuItem miPlay;
         private volatile bool abort;
 
         public WaveForm()
@@ -68,6 +70,9 @@ namespace Wave
             menu.Items.Add("FFT Window...", null, (s, e) => new frmWindow { settings = settings, window = "Hann", result = result }.Show(this));
             menu.Items.Add("Waveform Overlay...", null, (s, e) => ToggleOverlay(waveSetup ?? (waveSetup = NewWavePlotSetup())));
             menu.Items.Add("Spectrum Overlay...", null, (s, e) => ToggleOverlay(spectrumSetup ?? (spectrumSetup = NewSpectrumSetup())));
+            miPlay = new ToolStripMenuItem("Play", null, (s, e) => Play()) { Enabled = false };
+            menu.Items.Add(miPlay);
+            menu.Items.Add("Stop", null, (s, e) => StopPlaying());
             menu.Items.Add("Abort", null, (s, e) => SetAbort());
 
             Controls.Add(table);
@@ -263,19 +268,60 @@ namespace Wave
             pv.Model = model;
         }
 
-        public Task FullReport(string reportPath, string reference, string comparison)
+        private WaveOutEvent player;
+
+        /// <summary>
+        /// Plays the reference of the last comparison, drawing its live spectrum as it plays.
+        /// </summary>
+        private void Play()
         {
-            throw new NotImplementedException();
+            StopPlaying();
+            var reader = new WaveFileReader(result.file1);
+            var aggregator = new SampleAggregator(4096) { PerformFFT = true };
+            double factor = settings.FFTWindowFactor("blackmanharris7", 4096);
+            int freq = reader.WaveFormat.SampleRate;
+            aggregator.FftCalculated += (s, e) =>
+            {
+                double[] db = e.Result.Take(2048).Select(c => 20 * Math.Log10(Math.Max(c.Magnitude * 2 / 4096 * factor, 1e-20))).ToArray();
+                BeginInvoke(new Action(() => UpdateChartFFT(plotSpectrum, db, null, 4096, freq, true, "Live Spectrum", "Live")));
+            };
+            player = new WaveOutEvent();
+            player.PlaybackStopped += (s, e) => reader.Dispose();
+            player.Init(new NAudio.Wave.SampleProviders.SampleToWaveProvider(new AggregatorSampleProvider(reader.ToSampleProvider(), aggregator)));
+            player.Play();
+            SetStatus("Playing " + System.IO.Path.GetFileName(result.file1));
         }
 
-        public void generateReport(string reportPath)
+        private void StopPlaying()
         {
-            throw new NotImplementedException();
+            player?.Stop();
+            player = null;
+        }
+    }
+
+    /// <summary>
+    /// Passes samples through unchanged, handing each left-channel sample to a
+    /// <see cref="SampleAggregator"/> as it is read for playing.
+    /// </summary>
+    class AggregatorSampleProvider : ISampleProvider
+    {
+        private readonly ISampleProvider source;
+        private readonly SampleAggregator aggregator;
+
+        public AggregatorSampleProvider(ISampleProvider source, SampleAggregator aggregator)
+        {
+            this.source = source;
+            this.aggregator = aggregator;
         }
 
-        private void Compare()
+        public WaveFormat WaveFormat => source.WaveFormat;
+
+        public int Read(float[] buffer, int offset, int count)
         {
-            throw new NotImplementedException();
+            int read = source.Read(buffer, offset, count);
+            for (int i = 0; i < read; i += WaveFormat.Channels)
+                aggregator.Add(buffer[offset + i]);
+            return read;
         }
     }
 }
