@@ -68,8 +68,8 @@ namespace Wave
             menu.Items.Add("Compare...", null, (s, e) => Compare());
             menu.Items.Add("Batch Reports...", null, (s, e) => new ReportCruncher { fParent = this }.Show(this));
             menu.Items.Add("FFT Window...", null, (s, e) => new frmWindow { settings = settings, window = "Hann", result = result }.Show(this));
-            menu.Items.Add("Waveform Overlay...", null, (s, e) => ToggleOverlay(waveSetup ?? (waveSetup = NewWavePlotSetup())));
-            menu.Items.Add("Spectrum Overlay...", null, (s, e) => ToggleOverlay(spectrumSetup ?? (spectrumSetup = NewSpectrumSetup())));
+            menu.Items.Add("Waveform Overlay...", null, (s, e) => ToggleOverlay(waveSetup == null || waveSetup.IsDisposed ? waveSetup = NewWavePlotSetup() : waveSetup));
+            menu.Items.Add("Spectrum Overlay...", null, (s, e) => ToggleOverlay(spectrumSetup == null || spectrumSetup.IsDisposed ? spectrumSetup = NewSpectrumSetup() : spectrumSetup));
             miPlay = new ToolStripMenuItem("Play", null, (s, e) => Play()) { Enabled = false };
             menu.Items.Add(miPlay);
             menu.Items.Add("Stop", null, (s, e) => StopPlaying());
@@ -143,7 +143,8 @@ namespace Wave
         }
 
         /// <summary>
-        /// The overlay dialogs have no close box: the menu item shows and hides them.
+        /// The overlay dialogs have no close box: the menu item shows and hides them, and makes
+        /// them anew where a window manager closed one.
         /// </summary>
         private void ToggleOverlay(Form dlg)
         {
