@@ -42,7 +42,7 @@ namespace Wave
         /// </summary>
         public double[] GetFFTWindow(int size, string name, bool periodic)
         {
-            var m = Regex.Match(name.Trim().ToLowerInvariant(), @"^([a-z]+?)([0-9.]*)(a?)$");
+            var m = Regex.Match(name.Trim().ToLowerInvariant(), @"^([a-z]+)([0-9.]*)(a?)$");
             string family = m.Groups[1].Value;
             string number = m.Groups[2].Value;
             // Cosine23a is the 23-term binomial sum on the other grid: symmetric where the periodic
