@@ -108,17 +108,10 @@ namespace Wave
         public static double[] oversample(double[] L, int freq, int factor, Analysis an)
         {
             int n = L.Length, m = n * factor;
-            var spectrum = new Complex[n / 2 + 1];
-            var padded = new Complex[m / 2 + 1];
-            var res = new double[m];
-
-            using (var input = new PinnedArray<double>((double[])L.Clone()))
-            using (var output = new PinnedArray<Complex>(spectrum))
-            {
-                DFT.FFT(input, output, PlannerFlags.Default, Environment.ProcessorCount);
-            }
+            var spectrum = RealFFT(L);
             an?.CheckAbort();
 
+            var padded = new Complex[m / 2 + 1];
             Array.Copy(spectrum, padded, spectrum.Length);
             // An even length's Nyquist bin stands for both signs of that frequency: half goes on
             // each side once the band is widened.
@@ -127,14 +120,39 @@ namespace Wave
             for (int i = 0; i < padded.Length; i++)
                 padded[i] /= n;
 
-            using (var input = new PinnedArray<Complex>(padded))
+            var res = InverseRealFFT(padded, m);
+            for (int i = 0; i < res.Length; i++)
+                res[i] /= factor;
+            return res;
+        }
+
+        /// <summary>
+        /// Forward transform of x through FFTW: x.Length / 2 + 1 bins, unnormalised. x is kept.
+        /// </summary>
+        internal static Complex[] RealFFT(double[] x)
+        {
+            var spectrum = new Complex[x.Length / 2 + 1];
+            using (var input = new PinnedArray<double>(x))
+            using (var output = new PinnedArray<Complex>(spectrum))
+            {
+                DFT.FFT(input, output, PlannerFlags.Default, Environment.ProcessorCount);
+            }
+            return spectrum;
+        }
+
+        /// <summary>
+        /// Inverse transform of n / 2 + 1 bins into n real values, unnormalised (n times the mean
+        /// inverse). FFTW overwrites the spectrum while it works.
+        /// </summary>
+        internal static double[] InverseRealFFT(Complex[] spectrum, int n)
+        {
+            var res = new double[n];
+            using (var input = new PinnedArray<Complex>(spectrum))
             using (var output = new PinnedArray<double>(res))
             using (var plan = FftwPlanRC.Create(output, input, DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount))
             {
                 plan.Execute();
             }
-            for (int i = 0; i < res.Length; i++)
-                res[i] /= factor;
             return res;
         }
 

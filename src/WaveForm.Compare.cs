@@ -6,7 +6,6 @@ using System.Numerics;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using FFTW.NET;
 using NAudio.Wave;
 using OxyPlot;
 using OxyPlot.Axes;
@@ -150,26 +149,17 @@ namespace Wave
         /// </summary>
         private static int FindOffset(double[] reference, double[] comparison, Analysis an)
         {
-            double[] a = (double[])reference.Clone(), b = (double[])comparison.Clone();
+            // PadArrays resizes into new arrays, so the callers' arrays stay as they are.
+            double[] a = reference, b = comparison;
             int data_length = 0;
             an.PadArrays(ref a, ref b, ref data_length);
             int n = a.Length;
-            var fa = new Complex[n / 2 + 1];
-            var fb = new Complex[n / 2 + 1];
-            using (var pa = new PinnedArray<double>(a))
-            using (var pfa = new PinnedArray<Complex>(fa))
-                DFT.FFT(pa, pfa, PlannerFlags.Default, Environment.ProcessorCount);
-            using (var pb = new PinnedArray<double>(b))
-            using (var pfb = new PinnedArray<Complex>(fb))
-                DFT.FFT(pb, pfb, PlannerFlags.Default, Environment.ProcessorCount);
+            var fa = Analysis.RealFFT(a);
+            var fb = Analysis.RealFFT(b);
             an.CheckAbort();
             for (int i = 0; i < fa.Length; i++)
                 fa[i] *= Complex.Conjugate(fb[i]);
-            var corr = new double[n];
-            using (var pc = new PinnedArray<double>(corr))
-            using (var pfa = new PinnedArray<Complex>(fa))
-            using (var plan = FftwPlanRC.Create(pc, pfa, DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount))
-                plan.Execute();
+            var corr = Analysis.InverseRealFFT(fa, n);
             int peak = 0;
             for (int i = 1; i < n; i++)
                 if (corr[i] > corr[peak])
@@ -184,18 +174,10 @@ namespace Wave
         private static double[] Weighted(double[] x, double[] gains)
         {
             int n = x.Length;
-            var spectrum = new Complex[n / 2 + 1];
-            var res = new double[n];
-            using (var input = new PinnedArray<double>((double[])x.Clone()))
-            using (var output = new PinnedArray<Complex>(spectrum))
-                DFT.FFT(input, output, PlannerFlags.Default, Environment.ProcessorCount);
+            var spectrum = Analysis.RealFFT(x);
             for (int i = 0; i < spectrum.Length; i++)
                 spectrum[i] *= gains[i] / n;
-            using (var input = new PinnedArray<Complex>(spectrum))
-            using (var output = new PinnedArray<double>(res))
-            using (var plan = FftwPlanRC.Create(output, input, DftDirection.Backwards, PlannerFlags.Default, Environment.ProcessorCount))
-                plan.Execute();
-            return res;
+            return Analysis.InverseRealFFT(spectrum, n);
         }
 
         private static double RmsDB(double[] x) => 10 * Math.Log10(x.Sum(v => v * v) / Math.Max(1, x.Length));
