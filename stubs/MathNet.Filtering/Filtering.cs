@@ -78,27 +78,12 @@ namespace MathNet.Filtering.Butterworth
         public static (double[] numerator, double[] denominator) BandPass(double stopbandFreq1, double passbandFreq1, double passbandFreq2, double stopbandFreq2, double passbandRipple, double stopbandAttenuation)
         {
             double p1 = Warp(passbandFreq1), p2 = Warp(passbandFreq2);
-            var nat = new List<double>();
-            foreach (double f in new[] { stopbandFreq1, stopbandFreq2 })
-            {
-                if (f > 0 && f < 1)
-                {
-                    double s = Warp(f);
-                    nat.Add(Math.Abs((s * s - p1 * p2) / (s * (p1 - p2))));
-                }
-            }
+            var nat = BandRatios(p1, p2, stopbandFreq1, stopbandFreq2);
             int n = Math.Min(MaxOrder / 2, Order(nat, passbandRipple, stopbandAttenuation));
             double bw = p2 - p1, w0 = Math.Sqrt(p1 * p2);
-            // Low pass to band pass: each pole splits into two around w0, n zeros at the origin.
+            // Low pass to band pass: s -> (s^2 + w0^2) / (bw s), n zeros at the origin.
             var proto = Prototype(n, passbandRipple);
-            var p = new List<Complex>();
-            foreach (var x in proto)
-            {
-                var h = x * bw / 2;
-                var r = Complex.Sqrt(h * h - w0 * w0);
-                p.Add(h + r);
-                p.Add(h - r);
-            }
+            var p = proto.SelectMany(x => Split(x * bw / 2, w0)).ToList();
             var z = Enumerable.Repeat(Complex.Zero, n).ToList();
             return Bilinear(z, p, Product(proto.Select(x => -x)).Real * Math.Pow(bw, n));
         }
@@ -106,31 +91,31 @@ namespace MathNet.Filtering.Butterworth
         public static (double[] numerator, double[] denominator) BandStop(double passbandFreq1, double stopbandFreq1, double stopbandFreq2, double passbandFreq2, double passbandRipple, double stopbandAttenuation)
         {
             double p1 = Warp(passbandFreq1), p2 = Warp(passbandFreq2);
-            var nat = new List<double>();
-            foreach (double f in new[] { stopbandFreq1, stopbandFreq2 })
-            {
-                if (f > 0 && f < 1)
-                {
-                    double s = Warp(f);
-                    nat.Add(Math.Abs(s * (p1 - p2) / (s * s - p1 * p2)));
-                }
-            }
+            // The band stop's transform is the reciprocal of the band pass's.
+            var nat = BandRatios(p1, p2, stopbandFreq1, stopbandFreq2).Select(r => 1 / r);
             int n = Math.Min(MaxOrder / 2, Order(nat, passbandRipple, stopbandAttenuation));
             double bw = Math.Abs(p2 - p1), w0 = Math.Sqrt(p1 * p2);
             // Low pass to band stop: s -> bw s / (s^2 + w0^2), zeros at +-j w0.
             var proto = Prototype(n, passbandRipple);
-            var p = new List<Complex>();
-            var z = new List<Complex>();
-            foreach (var x in proto)
-            {
-                var h = bw / 2 / x;
-                var r = Complex.Sqrt(h * h - w0 * w0);
-                p.Add(h + r);
-                p.Add(h - r);
-                z.Add(new Complex(0, w0));
-                z.Add(new Complex(0, -w0));
-            }
+            var p = proto.SelectMany(x => Split(bw / 2 / x, w0)).ToList();
+            var z = proto.SelectMany(x => new[] { new Complex(0, w0), new Complex(0, -w0) }).ToList();
             return Bilinear(z, p, 1);
+        }
+
+        /// <summary>
+        /// For each stopband edge below Nyquist (warped), where the band-pass transform between
+        /// the warped passband edges p1 and p2 puts it, relative to the prototype's edge at 1.
+        /// </summary>
+        private static IEnumerable<double> BandRatios(double p1, double p2, params double[] stopEdges) =>
+            stopEdges.Where(f => f > 0 && f < 1).Select(Warp).Select(s => Math.Abs((s * s - p1 * p2) / (s * (p1 - p2))));
+
+        /// <summary>
+        /// The two roots of s^2 - 2 h s + w0^2: where one prototype root lands around w0.
+        /// </summary>
+        private static IEnumerable<Complex> Split(Complex h, double w0)
+        {
+            var r = Complex.Sqrt(h * h - w0 * w0);
+            return new[] { h + r, h - r };
         }
 
         /// <summary>
