@@ -136,8 +136,8 @@ namespace Wave.Tests
         public void BatchReportPairs()
         {
             using (var main = new WaveForm())
+            using (var cruncher = new ReportCruncher { fParent = main })
             {
-                var cruncher = new ReportCruncher { fParent = main };
                 var grid = (DataGridView)cruncher.Controls.Find("grid", true)[0];
                 grid.Rows.Add("a.wav", "b.wav");
                 grid.Rows.Add("c.wav", "d.wav");
@@ -211,6 +211,8 @@ namespace Wave.Tests
                     }
                     Click(main, menu);
                     Assert.False(dialog.Visible);
+                    // Mono keeps a hidden dialog among the open forms after its owner is gone.
+                    dialog.Dispose();
                 }
             }
         }
