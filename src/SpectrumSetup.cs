@@ -187,7 +187,7 @@ namespace Wave
             for (int i = 0; i < lbOverlay.Items.Count; i++)
             {
                 item it = lbOverlay.Items[i] as item;
-                if (it.ToString().StartsWith("Saved "))
+                if (it.result != null && !it.ToString().StartsWith("Previous"))
                 {
                     // Turn off in graph...
                     OnSpectrumOverlayChange(plotView, it.ToString(), it.result.Arr, false, i);

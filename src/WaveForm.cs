@@ -201,7 +201,7 @@ namespace Wave
                 if (cut >= 0)
                     title = title.Substring(0, cut);
                 if (settings.AddTHDLegend && s.IsVisible && s.Points.Count > 2)
-                    title += string.Format(" THD {0:0.0}dB", THD(s.Points.Select(p => p.Y).ToArray()));
+                    title += string.Format(" THD {0:0.0}dB", THD(s.Points));
                 s.Title = title;
             }
             pv.Model.IsLegendVisible = true;
@@ -209,19 +209,21 @@ namespace Wave
         }
 
         /// <summary>
-        /// Total harmonic distortion in dB of a spectrum in dB: the fundamental is the highest bin
-        /// above DC, the harmonics 2 to 5 the bins at its multiples.
+        /// Total harmonic distortion in dB of a spectrum in dB, its points evenly spaced bins from
+        /// any first bin: the fundamental is the highest bin above DC, the harmonics 2 to 5 the
+        /// bins at its multiples.
         /// </summary>
-        internal static double THD(double[] spectrumDB)
+        internal static double THD(List<DataPoint> spectrumDB)
         {
-            int fund = 1;
-            for (int i = 2; i < spectrumDB.Length; i++)
-                if (spectrumDB[i] > spectrumDB[fund])
+            int first = (int)Math.Round(spectrumDB[0].X / (spectrumDB[1].X - spectrumDB[0].X));
+            int fund = Math.Max(1 - first, 0);
+            for (int i = fund + 1; i < spectrumDB.Count; i++)
+                if (spectrumDB[i].Y > spectrumDB[fund].Y)
                     fund = i;
             double harmonics = 0;
-            for (int h = 2; h <= 5 && h * fund < spectrumDB.Length; h++)
-                harmonics += Math.Pow(10, spectrumDB[h * fund] / 10);
-            return 10 * Math.Log10(harmonics) - spectrumDB[fund];
+            for (int h = 2; h <= 5 && h * (fund + first) - first < spectrumDB.Count; h++)
+                harmonics += Math.Pow(10, spectrumDB[h * (fund + first) - first].Y / 10);
+            return 10 * Math.Log10(harmonics) - spectrumDB[fund].Y;
         }
 
         /// <summary>
@@ -287,7 +289,12 @@ namespace Wave
                 BeginInvoke(new Action(() => UpdateChartFFT(plotSpectrum, db, null, 4096, freq, true, "Live Spectrum", "Live")));
             };
             player = new WaveOutEvent();
-            player.PlaybackStopped += (s, e) => reader.Dispose();
+            // Stop or the file's end; a Play that replaced this player keeps its own status.
+            player.PlaybackStopped += (s, e) =>
+            {
+                reader.Dispose();
+                BeginInvoke(new Action(() => { if (player == null || player == s) SetStatus("Playing stopped"); }));
+            };
             player.Init(new NAudio.Wave.SampleProviders.SampleToWaveProvider(new AggregatorSampleProvider(reader.ToSampleProvider(), aggregator)));
             player.Play();
             SetStatus("Playing " + System.IO.Path.GetFileName(result.file1));

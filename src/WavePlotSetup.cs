@@ -168,8 +168,8 @@ namespace Wave
         }
 
         /// <summary>
-        /// Series of rows named "Saved ..." are switched off while their rows and indices still
-        /// exist. Only then are results pruned and the list rebuilt.
+        /// Series of the loaded results' rows, those not named "Previous ...", are switched off
+        /// while their rows and indices still exist. Only then are results pruned and the list rebuilt.
         /// </summary>
         private void ClearLoaded()
         {
@@ -179,7 +179,7 @@ namespace Wave
             for (int i = 0; i < lbOverlay.Items.Count; i++)
             {
                 item it = lbOverlay.Items[i] as item;
-                if (it.ToString().StartsWith("Saved "))
+                if (it.result != null && !it.ToString().StartsWith("Previous"))
                 {
                     // Turn off in graph...
                     OnSpectrumOverlayChange(plotView, it.ToString(), it.result.Arr, false, i);

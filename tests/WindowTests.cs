@@ -173,10 +173,13 @@ namespace Wave.Tests
                         file2_spectrumOriginal = spectra, file1_spectrumMatched = spectra, file2_spectrumMatched = spectra, file1_spectrumDelta = spectra, file1_deltaSpectrum = spectra
                     };
                 };
-                main.results["run"] = run();
+                main.results["Previous 1"] = run();
+                // The main window's own spectrum starts at bin 1, on a logarithmic axis.
+                main.UpdateChartFFT(main.plotSpectrum, spectrum, null, fft, 48000, true, "Spectrum", "main");
 
                 foreach (var (menu, row, plot) in new[] { ("Waveform Overlay...", "run: Reference", main.plotWave), ("Spectrum Overlay...", "run: Original Reference", main.plotSpectrum) })
                 {
+                    main.results["run"] = run();
                     Click(main, menu);
                     Form dialog = plot == main.plotWave ? (Form)main.waveSetup : main.spectrumSetup;
                     var list = (CheckedListBox)dialog.Controls.Find("lbOverlay", true)[0];
@@ -184,30 +187,39 @@ namespace Wave.Tests
                     Assert.Contains(row, names);
                     int i = names.IndexOf(row);
 
+                    string previousRow = "Previous 1" + row.Substring(3);
+                    int p = names.IndexOf(previousRow);
+                    list.SetItemChecked(p, true);
+                    list.SelectedIndex = p;
                     list.SetItemChecked(i, true);
                     list.SelectedIndex = i;
                     var series = plot.Model.Series.Single(s => (s.Tag as string) == row);
                     Assert.True(series.IsVisible);
-
-                    list.SelectedIndex = names.IndexOf("Clear Loaded...");
-                    Assert.DoesNotContain(row, list.Items.Cast<object>().Select(x => x.ToString()));
-                    Assert.False(main.results.ContainsKey("run"));
-                    main.results["run"] = run();
-                    ((dynamic)dialog).PopulateOverlays();
                     list.SetItemChecked(i, false);
+                    list.SelectedIndex = p;
                     list.SelectedIndex = i;
                     Assert.False(series.IsVisible);
 
+                    // Clear Loaded hides the loaded curves and leaves the previous ones as they were.
+                    list.SetItemChecked(i, true);
+                    list.SelectedIndex = p;
+                    list.SelectedIndex = i;
+                    list.SelectedIndex = names.IndexOf("Clear Loaded...");
+                    Assert.DoesNotContain(row, list.Items.Cast<object>().Select(x => x.ToString()));
+                    Assert.False(main.results.ContainsKey("run"));
+                    Assert.False(series.IsVisible);
+                    var previous = plot.Model.Series.Single(s => (s.Tag as string) == previousRow);
+                    Assert.True(previous.IsVisible);
+
                     if (plot == main.plotSpectrum)
                     {
-                        list.SetItemChecked(i, true);
-                        list.SelectedIndex = i + 1;
-                        list.SelectedIndex = i;
+                        // One spectrum has one THD, whether its series starts at bin 0 or bin 1.
                         int harmonics = list.Items.Count - 1;
                         list.SetItemChecked(harmonics, true);
                         list.SelectedIndex = harmonics;
                         Assert.True(main.settings.AddTHDLegend);
-                        Assert.EndsWith("THD -40.0dB", ((LineSeries)series).Title);
+                        Assert.EndsWith("THD -40.0dB", ((LineSeries)previous).Title);
+                        Assert.EndsWith("THD -40.0dB", ((LineSeries)plot.Model.Series.Single(s => (s.Tag as string) == "main")).Title);
                     }
                     Click(main, menu);
                     Assert.False(dialog.Visible);
