@@ -140,7 +140,7 @@ namespace Wave
             /// <summary>
             /// Replaces each sample in place with the learned curve, interpolating linearly between
             /// neighbouring bins. Values below -1 or above 1 are clamped to the end bins. The curve
-            /// is discarded afterwards, so a second call without a new _AddNL uses an empty table.
+            /// is discarded afterwards, so a second call without a new _AddNL leaves L unchanged.
             /// </summary>
             public void CorrectNL(double[] L)
             {
@@ -168,6 +168,7 @@ namespace Wave
                 }
                 t = null;
                 NonLinearity = new ArrayDouble();
+                NLCount = 0;
                 GC.Collect(100, GCCollectionMode.Forced, true);
             }
         }

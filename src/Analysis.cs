@@ -253,7 +253,7 @@ namespace Wave
                             res[i, j] = 20 * Math.Log10(val);
                         } else
                             res[i, j] = val;
-                        if (Math.Abs(res[i, j]) < maxVal)
+                        if (Math.Abs(res[i, j]) > maxVal)
                             maxVal = Math.Abs(res[i, j]);
                     }
             }

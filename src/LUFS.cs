@@ -181,10 +181,10 @@ namespace Wave
             transitionLo /= (sampleFreq / 2.0);
             transitionHi /= (sampleFreq / 2.0);
             var OddFrequency = 0.1;
-            // The upper edge is passed as Math.Max(1, ...), so it is never below 1, which is
+            // The upper edge is passed as Math.Min(1, ...), so it is never above 1, which is
             // Nyquist after normalisation.
             var result = MathNet.Filtering.Butterworth.IirCoefficients.BandPass(EvenFrequency1, EvenFrequency1 + transitionLo,
-                                                                            EvenFrequency2, Math.Max(1, transitionHi + EvenFrequency2),
+                                                                            EvenFrequency2, Math.Min(1, transitionHi + EvenFrequency2),
                                                                             OddFrequency, stopBandAttenuation);
             List<double> tmp = new List<double>();
             foreach (var each in result.numerator)
@@ -201,8 +201,8 @@ namespace Wave
             transitionLo /= (sampleFreq / 2.0);
             transitionHi /= (sampleFreq / 2.0);
             var OddFrequency = 0.1;
-            var result = MathNet.Filtering.Butterworth.IirCoefficients.BandStop(EvenFrequency1, EvenFrequency2 + transitionLo,
-                                                                            EvenFrequency2, Math.Max(1, transitionHi + EvenFrequency2),
+            var result = MathNet.Filtering.Butterworth.IirCoefficients.BandStop(EvenFrequency1, EvenFrequency1 + transitionLo,
+                                                                            EvenFrequency2, Math.Min(1, transitionHi + EvenFrequency2),
                                                                             OddFrequency, stopBandAttenuation);
             List<double> tmp = new List<double>();
             foreach (var each in result.numerator)

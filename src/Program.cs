@@ -62,10 +62,10 @@ namespace Wave
                     logger.Error(ex.InnerException, "Inner exception" + ex.InnerException.StackTrace);
             }
 
-            // When IsTerminating is true the process ends after this handler returns, so the
-            // message is shown before exit.
-            if (e.IsTerminating)
-                WaveForm.Show("DeltaWave has encountered an error\r\n\r\n" + ex.ToString(), "DeltaWave", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            // When IsTerminating is true the process ends after this handler returns, so an
+            // object that is no Exception, not shown above, is shown before exit.
+            if (e.IsTerminating && ex == null)
+                WaveForm.Show("DeltaWave has encountered an error\r\n\r\n" + e.ExceptionObject, "DeltaWave", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
         }
 

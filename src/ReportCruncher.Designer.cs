@@ -80,7 +80,8 @@ namespace Wave {
 			}
 			index++;
 
-			this.grid.Rows.Insert(index, 1);
+			// No row can follow the uncommitted new row, so a row goes in before it at most.
+			this.grid.Rows.Insert(Math.Min(index, this.grid.NewRowIndex), 1);
 		}
 
 		private void pbRemove_Click(object sender, EventArgs e) {
@@ -134,6 +135,8 @@ namespace Wave {
 			}
 
 			this.reports = newReports;
+			this.lastTask = null;
+			this.lastReport = "";
 			this.totalReports = this.reports.Count();
 			this.lblStatus.Text = string.Format("Generating {0} reports", this.totalReports);
 			this.progress.Minimum = 0;
@@ -266,6 +269,9 @@ namespace Wave {
 		protected override void Dispose(bool disposing) {
 			if (disposing && (components != null)) {
 				components.Dispose();
+			}
+			if (disposing) {
+				this.tmrReport.Dispose();
 			}
 			base.Dispose(disposing);
 		}

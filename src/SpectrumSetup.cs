@@ -89,23 +89,23 @@ namespace Wave
             if (r.file1_spectrumOriginal != null && r.file1_spectrumOriginal.Arr != null && r.file1_spectrumOriginal.Arr.Length > 0)
             {
                 lbOverlay.Items.Add(new item() { name = key + ": Original Reference", result = r.file1_spectrumOriginal });
-                if (r.file2_spectrumOriginal != null && r.file2_spectrumOriginal.Arr.Length > 0)
+                if (r.file2_spectrumOriginal != null && r.file2_spectrumOriginal.Arr != null && r.file2_spectrumOriginal.Arr.Length > 0)
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Original Comparison", result = r.file2_spectrumOriginal });
                 }
-                if (r.file1_spectrumMatched != null && r.file1_spectrumMatched.Arr.Length > 0)
+                if (r.file1_spectrumMatched != null && r.file1_spectrumMatched.Arr != null && r.file1_spectrumMatched.Arr.Length > 0)
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Matched Reference", result = r.file1_spectrumMatched });
                 }
-                if (r.file2_spectrumMatched != null && r.file2_spectrumMatched.Arr.Length > 0)
+                if (r.file2_spectrumMatched != null && r.file2_spectrumMatched.Arr != null && r.file2_spectrumMatched.Arr.Length > 0)
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Matched Comparison", result = r.file2_spectrumMatched });
                 }
-                if (r.file1_spectrumDelta != null && r.file1_spectrumDelta.Arr.Length > 0)
+                if (r.file1_spectrumDelta != null && r.file1_spectrumDelta.Arr != null && r.file1_spectrumDelta.Arr.Length > 0)
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Spectrum of Delta", result = r.file1_spectrumDelta });
                 }
-                if (r.file1_deltaSpectrum != null && r.file1_deltaSpectrum.Arr.Length > 0)
+                if (r.file1_deltaSpectrum != null && r.file1_deltaSpectrum.Arr != null && r.file1_deltaSpectrum.Arr.Length > 0)
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Delta of Spectra", result = r.file1_deltaSpectrum });
                 }
@@ -137,14 +137,17 @@ namespace Wave
         private void lbOverlay_SelectedIndexChanged(object sender, EventArgs e)
         {
             int n = lbOverlay.SelectedIndex;
+            // Rebuilding the list clears the selection, which comes back here with no row.
+            if (n < 0)
+                return;
             item it = lbOverlay.Items[n] as item;
 
-            if (it.name.StartsWith("Load"))
+            if (it.name == "Load...")
             {
                 LoadResult();
                 return;
             }
-            if (it.name.StartsWith("Clear Loaded"))
+            if (it.name == "Clear Loaded...")
             {
                 ClearLoaded();
                 return;
@@ -152,7 +155,7 @@ namespace Wave
             // The check is stored in settings first, then a null name and data mark a legend
             // refresh rather than a series change. Handlers of OnSpectrumOverlayChange must accept
             // both nulls.
-            if (it.name.StartsWith("Show Harmonics"))
+            if (it.name == "Show Harmonics")
             {
                 settings.AddTHDLegend = lbOverlay.GetItemChecked(n);
                 // Recreate the legend...
@@ -163,7 +166,7 @@ namespace Wave
 
             OnSpectrumOverlayChange(plotView, it.name, it.result.Arr, lbOverlay.GetItemChecked(n), n);
 
-            if (lbOverlay.SelectedIndices.Count == 0)
+            if (lbOverlay.CheckedIndices.Count == 0)
             {
                 // Hide the legend...
                 plotView.Model.IsLegendVisible = false;
@@ -224,8 +227,9 @@ namespace Wave
                 {
                     Result result = Result.Load(fileName);
                     string key = Path.GetFileNameWithoutExtension(fileName);
-                    // Dictionary.Add would throw on a duplicate key.
-                    if (results.ContainsKey(key))
+                    // Dictionary.Add would throw on a duplicate key. Result.Load has shown why a
+                    // file gave no result.
+                    if (result == null || results.ContainsKey(key))
                         return;
 
                     results.Add(key, result);

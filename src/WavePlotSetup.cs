@@ -135,14 +135,17 @@ namespace Wave
         private void lbOverlay_SelectedIndexChanged(object sender, EventArgs e)
         {
             int n = lbOverlay.SelectedIndex;
+            // Rebuilding the list clears the selection, which comes back here with no row.
+            if (n < 0)
+                return;
             item it = lbOverlay.Items[n] as item;
 
-            if (it.name.StartsWith("Load"))
+            if (it.name == "Load...")
             {
                 LoadResult();
                 return;
             }
-            if (it.name.StartsWith("Clear Loaded"))
+            if (it.name == "Clear Loaded...")
             {
                 ClearLoaded();
                 return;
@@ -150,8 +153,8 @@ namespace Wave
 
             OnSpectrumOverlayChange(plotView, it.name, it.result.Arr, lbOverlay.GetItemChecked(n), n);
 
-            // The legend is shown while any row is selected and hidden when none is.
-            if (lbOverlay.SelectedIndices.Count == 0)
+            // The legend is shown while any row is checked and hidden when none is.
+            if (lbOverlay.CheckedIndices.Count == 0)
             {
                 // Hide the legend...
                 plotView.Model.IsLegendVisible = false;
@@ -216,8 +219,9 @@ namespace Wave
                 {
                     Result result = Result.Load(fileName);
                     string key = Path.GetFileNameWithoutExtension(fileName);
-                    // Dictionary.Add would throw on a duplicate key.
-                    if (results.ContainsKey(key))
+                    // Dictionary.Add would throw on a duplicate key. Result.Load has shown why a
+                    // file gave no result.
+                    if (result == null || results.ContainsKey(key))
                         return;
 
                     results.Add(key, result);

@@ -76,8 +76,8 @@ namespace Wave
 
             int bin = (int)(test_tone_bin_fractional + 0.5);
 
-            // Starts the side lobe search two ENBW widths below the tone bin.
-            double first_bin = bin - e * 2;
+            // Starts the side lobe search two ENBW widths below the tone bin, or at bin 0.
+            double first_bin = Math.Max(0, bin - e * 2);
             double tone = window_spectrum[(int)first_bin] * (first_bin - (int)first_bin) + window_spectrum[((int)first_bin) + 1] * (1 - (first_bin - (int)first_bin));
             
             double h1 = window_spectrum[(int)first_bin];
@@ -110,7 +110,7 @@ namespace Wave
                 {
                     min_pos = window_spectrum[i + 2];
                     maxPos = i + 2;
-                    for (int j = i + 2; j  > i - e * 10; j--)
+                    for (int j = i + 2; j  > i - e * 10 && j >= 0; j--)
                     {
                         if (window_spectrum[j] > min_pos)
                         {

@@ -46,6 +46,13 @@ namespace Wave.Tests
                     Assert.Contains("Window: " + name, label.Text);
                     Assert.NotEmpty(((OxyPlot.Series.LineSeries)form.Controls.Find("plotView2", true).Cast<OxyPlot.WindowsForms.PlotView>().First().Model.Series[0]).Points);
                 }
+                // Wide windows on the smallest transform keep the side lobe search inside the spectrum.
+                ((ComboBox)form.Controls.Find("cbFFTSize", true)[0]).Text = "256";
+                foreach (var name in new[] { "FlatTop9", "PowerCosine5000" })
+                {
+                    combo.Text = name;
+                    Assert.Contains("Size: 256", label.Text);
+                }
                 foreach (string name in combo.Items)
                 {
                     var w = main.settings.GetFFTWindow(1000, name, true);

@@ -29,6 +29,16 @@ namespace Wave.Tests
             Assert.InRange(Gain(passband, 3000, 48000), 0.9, 1.1);
             double g2 = Gain(LUFS.get_passbandIIR(48000, 500, 500, 20000, 8000, 40), 100, 48000);
             Assert.True(g2 < 0.05, "bp " + g2);
+
+            // An upper edge below Nyquist rolls the band pass off above it.
+            double g3 = Gain(LUFS.get_passbandIIR(48000, 100, 900, 5000, 500, 20), 12000, 48000);
+            Assert.True(g3 < 0.3, "bp upper " + g3);
+
+            // A band stop stops between its edges and passes on both sides of them.
+            Func<double, double> stop = f => Gain(LUFS.get_stopbandIIR(48000, 1000, 500, 4000, 500, 20), f, 48000);
+            Assert.True(stop(2500) < 0.1, "bs " + stop(2500));
+            Assert.InRange(stop(100), 0.95, 1.05);
+            Assert.InRange(stop(10000), 0.95, 1.05);
         }
     }
 }

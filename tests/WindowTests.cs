@@ -164,13 +164,14 @@ namespace Wave.Tests
                 var spectrum = Enumerable.Repeat(-150.0, fft / 2).ToArray();
                 spectrum[100] = 0;
                 spectrum[200] = -40;
+                // Each run's delta of spectra was never computed.
                 Func<Result> run = () =>
                 {
                     var spectra = new ArrayDouble(spectrum);
                     return new Result
                     {
                         L1 = new[] { 0.1, 0.2 }, L2 = new[] { 0.1, 0.1 }, freq = 48000, spectrum_fft_size = fft, file1_spectrumOriginal = spectra,
-                        file2_spectrumOriginal = spectra, file1_spectrumMatched = spectra, file2_spectrumMatched = spectra, file1_spectrumDelta = spectra, file1_deltaSpectrum = spectra
+                        file2_spectrumOriginal = spectra, file1_spectrumMatched = spectra, file2_spectrumMatched = spectra, file1_spectrumDelta = spectra, file1_deltaSpectrum = new ArrayDouble()
                     };
                 };
                 main.results["Previous 1"] = run();
