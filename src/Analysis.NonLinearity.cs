@@ -66,7 +66,7 @@ namespace Wave
             {
                 uint dblSize = (uint)(1 << NLSize);
                 double[] NL = null;
-                uint[] NLCOunt = null;
+                uint[] NLBinCount = null;
                 double s = NLSize;
                 NonLinearity = new ArrayDouble();
                 while (s >= 2)
@@ -77,22 +77,22 @@ namespace Wave
                         // two, e.g. s = 19.8 gives 2^19.8, about 913,000.
                         dblSize = (uint)Math.Pow(2.0, s);
                         NL = new double[dblSize + 1];
-                        NLCOunt = new uint[dblSize + 1];
+                        NLBinCount = new uint[dblSize + 1];
                         // The arrays are allocated, dropped, collected and allocated again, so a
                         // failure shows up here, inside the try.
                         NL = null;
-                        NLCOunt = null;
+                        NLBinCount = null;
                         GCSettings.LargeObjectHeapCompactionMode
              = GCLargeObjectHeapCompactionMode.CompactOnce;
                         GC.Collect(100, GCCollectionMode.Forced, true);
                         NL = new double[dblSize + 1];
-                        NLCOunt = new uint[dblSize + 1];
+                        NLBinCount = new uint[dblSize + 1];
                     }
                     catch
                     {
                         s -= 0.2;
                         NL = null;
-                        NLCOunt = null;
+                        NLBinCount = null;
                         GC.Collect(100, GCCollectionMode.Forced, true);
                         continue;
                     }
@@ -114,7 +114,7 @@ namespace Wave
                     if (k >= 0 && k < dblSize)
                     {
                         NL[k] += l;
-                        NLCOunt[k]++;
+                        NLBinCount[k]++;
                     }
                 }
 
@@ -123,9 +123,9 @@ namespace Wave
                 {
                     // Bins hit once or never fall back to the identity line, so a sparse bin
                     // passes its input through unchanged.
-                    if (NLCOunt[i] > 1)
+                    if (NLBinCount[i] > 1)
                     {
-                        NL[i] /= NLCOunt[i];
+                        NL[i] /= NLBinCount[i];
                     }
                     else
                     {
@@ -134,7 +134,7 @@ namespace Wave
                 }
                 NonLinearity.Arr = NL;
                 NLCount = 1;
-                NLCOunt = null;
+                NLBinCount = null;
             }
 
             /// <summary>
@@ -166,7 +166,6 @@ namespace Wave
                         L[i] = (1 - b) * t[k] + b * t[k + 1];
                     }
                 }
-                t = null;
                 NonLinearity = new ArrayDouble();
                 NLCount = 0;
                 GC.Collect(100, GCCollectionMode.Forced, true);

@@ -62,7 +62,7 @@ namespace Wave
             double[] v = new double[sz + 1];
             double f = 0;
             // As in CreateAWeight, bin i maps to i * freq / 2 / sz Hz.
-            double df = (double)freq / 2 / (double)sz;
+            double df = (double)freq / 2 / sz;
             for (int i = 0; i < sz+1; i++)
             {
                 // Converts dB to linear amplitude. Beyond the last contour point the spline
@@ -138,16 +138,16 @@ namespace Wave
             double[] frqLogCurv = new double[fft_size / 2 + 1];
             if(bFreqLog)
             {
-                // For log frequency, column i reads bin cout^((i-1)/cout), which rises
-                // geometrically from 1 to cout. For example, with cout = 512 the last column lands
-                // on bin 512.
-                double cout = fft_size / 2;
-                double bin_per_octave = Math.Exp(Math.Log(cout) / cout);
+                // For log frequency, column i reads bin count^((i-1)/count), which rises
+                // geometrically from 1 to count. For example, with count = 512 the last column
+                // lands on bin 512.
+                double count = fft_size / 2;
+                double bin_ratio = Math.Exp(Math.Log(count) / count);
                 double val = 1;
                 frqLogCurv[1] = 1;
                 for(int i = 2; i < frqLogCurv.Length; i++)
                 {
-                    frqLogCurv[i] = val = val * bin_per_octave;
+                    frqLogCurv[i] = val = val * bin_ratio;
                 }
             }
             else
@@ -171,7 +171,7 @@ namespace Wave
             using (var plan = FftwPlanRC.Create(tempIn, tempOut, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount))
             using (var oPlan = FftwPlanRC.Create(oTempIn, oTempOut, DftDirection.Forwards, PlannerFlags.Default, Environment.ProcessorCount))
             {
-                double* _tempIn = (double*)tempIn.Pointer, _oTempIn = (double*)tempIn.Pointer;
+                double* _tempIn = (double*)tempIn.Pointer;
                 Complex* _tempOut = (Complex*)tempOut.Pointer;
                 Complex* _oTempOut = (Complex*)oTempOut.Pointer;
 
@@ -290,8 +290,6 @@ namespace Wave
         public unsafe double[,] Spectrogram(double[] L1, double[] L2, int pts, int fft_size, int steps, bool bLog = true, bool bPhase = false, bool bColor = true, double minZ = -200, double maxZ = 0, bool bFreqLog = false)
         {
             fft_size = StatsHelper.powerof2(fft_size);
-            int pad = 4;
-            int osize = fft_size * pad;
 
             int data_length = Math.Min(pts, L1.Length);
             data_length = Math.Min(data_length, L2.Length);
@@ -311,13 +309,13 @@ namespace Wave
             double[] frqLogCurv = new double[fft_size / 2 + 1];
             if (bFreqLog)
             {
-                double cout = fft_size / 2;
-                double bin_per_octave = Math.Exp(Math.Log(cout) / cout);
+                double count = fft_size / 2;
+                double bin_ratio = Math.Exp(Math.Log(count) / count);
                 double val = 1;
                 frqLogCurv[1] = 1;
                 for (int i = 2; i < frqLogCurv.Length; i++)
                 {
-                    frqLogCurv[i] = val = val * bin_per_octave;
+                    frqLogCurv[i] = val = val * bin_ratio;
                 }
             }
             else
@@ -328,7 +326,6 @@ namespace Wave
 
             int disLogPoint = fft_size / 5;
 
-            var all = new byte[osize * sizeof(Complex) + 32];
             using (var tempIn = new AlignedArray<double>(32, fft_size))
             using (var tempOut = new AlignedArray<Complex>(32, (fft_size / 2 + 1)))
             using (var oTempIn = new AlignedArray<double>(32, fft_size))
@@ -406,7 +403,6 @@ namespace Wave
             string wtype = "BlackmanHarris7";
             var window = settings.GetFFTWindow(size, wtype, true);
             var factor = settings.FFTWindowFactor(wtype, size);
-            int cur = 0;
             
             double[] agg = new double[size / 2];
             double[] agg2 = new double[size / 2];
@@ -573,7 +569,6 @@ namespace Wave
             {
                 // Half of the ERB width 24.7 + 0.108 * f. A larger factor gives narrower bands.
                 double erb = (0.108 * b + 24.7) / 2 / factor;
-                int val1 = (int)(b - erb);
                 int val2 = (int)(b + erb);
                 if (val2 > freq/2) val2 = freq/2;
 
@@ -596,8 +591,7 @@ namespace Wave
             double sig = 0;
             for (int i = 0; i < sp.Length; i++)
             {
-                double ex = (sp[i]) * (sp[i]);
-                sig += ex;
+                sig += sp[i] * sp[i];
             }
             // The level fed to the weight function is the spectrum's RMS-like sum in dBFS.
             sig = Math.Sqrt(sig) * 2;
@@ -690,9 +684,7 @@ namespace Wave
         {
             // Oversamples by 4 to catch inter-sample peaks, as in true peak measurement.
             double[] sig = oversample(L, freq, 4, this);
-            var res = sig.Max(x => Math.Abs(x)) * 4;
-            
-            return res;
+            return sig.Max(x => Math.Abs(x)) * 4;
         }
 
         double[,] Scaleogram(double[] L, int pts, int fft_size, int steps, bool bLog)
