@@ -61,8 +61,8 @@ namespace Wave
             // Worked numbers for fft_size 65536: test_tone_fft_size is 1024, the fractional bin is
             // 16384, and p2 is 256.0078125 cycles per 1024 samples. That puts the tone at bin
             // 16384.5 of the full-size transform, half a bin off a bin centre.
-            double test_tone_bin_fractional = (double)test_tone_bin * (double)fft_size / (double)test_tone_fft_size;
-            double p2 = ((int)test_tone_bin_fractional + 0.5) / (double)fft_size * (double)test_tone_fft_size;
+            double test_tone_bin_fractional = (double)test_tone_bin * fft_size / test_tone_fft_size;
+            double p2 = ((int)test_tone_bin_fractional + 0.5) / fft_size * test_tone_fft_size;
             double w_const = 2.0 * Math.PI * p2 / test_tone_fft_size;
             for (int i = 0; i < window_spectrum1.Length; i++)
                 window_spectrum1[i] = Math.Sin(i * w_const);
@@ -78,26 +78,23 @@ namespace Wave
 
             // Starts the side lobe search two ENBW widths below the tone bin, or at bin 0.
             double first_bin = Math.Max(0, bin - e * 2);
-            double tone = window_spectrum[(int)first_bin] * (first_bin - (int)first_bin) + window_spectrum[((int)first_bin) + 1] * (1 - (first_bin - (int)first_bin));
-            
             double h1 = window_spectrum[(int)first_bin];
 
             double h = h1 - window_spectrum[bin];
             
-            double min = window_spectrum[(int)first_bin];
-            double min_pos = min;
+            double side_lobe = window_spectrum[(int)first_bin];
 
 
-            // find local smumits
-            double[] window_spectrum_interpolated = window_spectrum.Select((x, i) => (double)i).ToArray();
+            // find local peaks
+            double[] window_spectrum_bins = window_spectrum.Select((x, i) => (double)i).ToArray();
 
-            var cubic = MathNet.Numerics.Interpolation.CubicSpline.InterpolateNaturalSorted(window_spectrum_interpolated, window_spectrum);
+            var cubic = MathNet.Numerics.Interpolation.CubicSpline.InterpolateNaturalSorted(window_spectrum_bins, window_spectrum);
 
             double[] y2 = new double[window_spectrum.Length];
             for (int i = 0; i < window_spectrum.Length; i++)
                 y2[i] = cubic.Differentiate(i);
 
-            double rollof = 0;
+            double rolloff = 0;
             double percentile = window_spectrum.Percentile(90);
 
             int maxPos = (int)first_bin - 1;
@@ -108,13 +105,13 @@ namespace Wave
             {
                 if (y2[i] < 0 || y2[i] < y2[i + 1])
                 {
-                    min_pos = window_spectrum[i + 2];
+                    side_lobe = window_spectrum[i + 2];
                     maxPos = i + 2;
                     for (int j = i + 2; j  > i - e * 10 && j >= 0; j--)
                     {
-                        if (window_spectrum[j] > min_pos)
+                        if (window_spectrum[j] > side_lobe)
                         {
-                            min_pos = window_spectrum[j];
+                            side_lobe = window_spectrum[j];
                             maxPos = j;
                         }
                     }
@@ -122,9 +119,8 @@ namespace Wave
                 }
             }
 
-            h = min_pos - window_spectrum[bin];
+            h = side_lobe - window_spectrum[bin];
 
-            rollof = 0;
             int cnt = 0;
             for (int i = 1; i < maxPos; i++)
             {
@@ -136,7 +132,7 @@ namespace Wave
                 int bin1_pos = (int)(bin - Math.Pow(2, i) + 1);
 
                 // Skips points above the side lobe peak or below the 90th percentile floor.
-                if (window_spectrum[bin1_spos] > min_pos || window_spectrum[bin1_spos] < percentile || window_spectrum[bin1_pos] > min_pos)
+                if (window_spectrum[bin1_spos] > side_lobe || window_spectrum[bin1_spos] < percentile || window_spectrum[bin1_pos] > side_lobe)
                     continue;
 
                 if ((window_spectrum[bin1_pos] - window_spectrum[bin1_spos]) <= 0)
@@ -145,20 +141,20 @@ namespace Wave
                 if (bin1_spos > maxPos || bin1_pos > maxPos)
                     continue;
 
-                cnt++; rollof += window_spectrum[bin1_pos] - window_spectrum[bin1_spos];
+                cnt++; rolloff += window_spectrum[bin1_pos] - window_spectrum[bin1_spos];
             }
 
             // Fewer than three usable octaves gives 0, shown as "---".
             if (cnt > 2)
-                rollof /= cnt;
+                rolloff /= cnt;
             else
-                rollof = 0;
+                rolloff = 0;
 
             lblOne.Text = string.Format("Window: {0}*\r\nSize: {1}\r\nENBW: {2:0.#}Bins\r\n" + 
                 "Power Gain: {3:0.##}dB\r\nScallop Loss: {4:0.##}dB\r\nSide Lobe Height: {5:0.##}dB\r\n", 
-                window, fft_size, e, powerGain(window_copy), scalloopingLoss(window_copy, fft_size), h);
-            if (rollof > 0)
-                lblOne.Text += string.Format("Side Lobe Rolloff: {0:0}dB/Oct", rollof);
+                window, fft_size, e, powerGain(window_copy), scallopingLoss(window_copy, fft_size), h);
+            if (rolloff > 0)
+                lblOne.Text += string.Format("Side Lobe Rolloff: {0:0}dB/Oct", rolloff);
 
             else
                 lblOne.Text += "Side Lobe Rolloff: --- dB/Oct";
@@ -167,19 +163,18 @@ namespace Wave
         /// <summary>
         /// Ratio of the window's response half a bin off centre to its sum, in dB.
         /// </summary>
-        double scalloopingLoss(double[] w, int fft_size)
+        double scallopingLoss(double[] w, int fft_size)
         {
-            double repeat = 0;
-            double im = repeat, re = repeat, gesamt = repeat;
+            double im = 0, re = 0, total = 0;
             for (int k = 0; k < w.Length; k++)
             {
                 double cos = Math.Cos(Math.PI * k / w.Length);
                 double sin = Math.Sin(Math.PI * k / w.Length);
                 re = re + (w[k] * cos);
                 im = im + (w[k] * sin);
-                gesamt = gesamt + Math.Abs(w[k]);
+                total = total + Math.Abs(w[k]);
             }
-            return 20 * Math.Log10(Math.Sqrt(re * re + im * im) / gesamt);
+            return 20 * Math.Log10(Math.Sqrt(re * re + im * im) / total);
         }
 
         double powerGain(double[] w)
@@ -200,8 +195,7 @@ namespace Wave
                 m += Math.Abs(w[i]) * Math.Abs(w[i]);
                 m1 += w[i];
             }
-            double e = m / (m1 * m1);
-            return e;
+            return m / (m1 * m1);
         }
 
         private void cbWindow_SelectedIndexChanged(object sender, EventArgs e)
