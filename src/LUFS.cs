@@ -21,15 +21,15 @@ namespace Wave
             var filterH = new Biquad(bq.highshelf, 1500 / (double)freq, 0.5, 4);
             var filterH1 = new Biquad(bq.highshelf, 1500 / (double)freq, 0.5, 4);
 
-            var filter = new Biquad(bq.highpass, 37.5 / (double)freq, 0.48, 0);
-            var filter1 = new Biquad(bq.highpass, 37.5 / (double)freq, 0.48, 0);
+            var filter = new Biquad(bq.highpass, 37.5 / freq, 0.48, 0);
+            var filter1 = new Biquad(bq.highpass, 37.5 / freq, 0.48, 0);
 
             // For example, at 48000 Hz the block is 19200 samples and the step is 4800, which
             // gives 75% overlap.
-            int gate = (int)((double)freq * 0.4);
-            int step = (int)((double)freq * 0.1);
+            int gate = (int)(freq * 0.4);
+            int step = (int)(freq * 0.1);
 
-            int length = (int)((double)len / (double)freq / 0.1);
+            int length = (int)((double)len / freq / 0.1);
             
             double[] lLUFs = new double[length];
             momentary = new double[length];
@@ -63,11 +63,11 @@ namespace Wave
                 }
                 // The -0.691 offset converts the mean square into LUFS. A zero sum gives
                 // -Infinity, which is caught with NaN below.
-                var final = -0.691 + 10.0 * Math.Log10(sum / (double)count);
+                var final = -0.691 + 10.0 * Math.Log10(sum / count);
                 momentary[kj] = final;
                 // Linear powers are kept so that gated averages can be taken in the power domain
                 // rather than in dB.
-                lLUFs[kj] = sum / (double)count;
+                lLUFs[kj] = sum / count;
                 
                 if (double.IsNaN(momentary[kj]) || double.IsInfinity(momentary[kj]))
                     momentary[kj] = -144;
@@ -95,7 +95,7 @@ namespace Wave
                 }
                 // Relative gate: 10 dB below the loudness of the blocks in this window that pass
                 // the -70 LUFS absolute gate.
-                double relative = -0.691 + 10.0 * Math.Log10(sum / (double)count) - 10.0;
+                double relative = -0.691 + 10.0 * Math.Log10(sum / count) - 10.0;
 
                 count = 0;
                 double sum2 = 0;
@@ -108,7 +108,7 @@ namespace Wave
                         count++;
                     }
                 }
-                shortTerm[i] = -0.691 + 10.0 * Math.Log10(sum2 / (double)count);
+                shortTerm[i] = -0.691 + 10.0 * Math.Log10(sum2 / count);
 
                 if (double.IsNaN(shortTerm[i]))
                     shortTerm[i] = -144;
@@ -128,7 +128,7 @@ namespace Wave
 
             // The same two-stage gating is applied over the whole signal. If no blocks pass, the
             // result is NaN and the comparisons below all fail.
-            relativeThreshold = -0.691 + 10.0 * Math.Log10(relativeThreshold / (double)count1) - 10.0;
+            relativeThreshold = -0.691 + 10.0 * Math.Log10(relativeThreshold / count1) - 10.0;
 
             /* Compute integrated loudness measurement (I) */
             int count2 = 0;
@@ -144,7 +144,7 @@ namespace Wave
             }
 
             double integratedLoudness = -0.691
-                + 10.0 * Math.Log10(integratedLoudnessPower / (double)count2);
+                + 10.0 * Math.Log10(integratedLoudnessPower / count2);
 
             // An infinite or NaN result (no block passed the gates) is reported as -300.
             if (double.IsInfinity(integratedLoudness) || double.IsNaN(integratedLoudness))
@@ -159,58 +159,54 @@ namespace Wave
         /// </summary>
         public static OnlineFilter get_highpassIIR(int sampleFreq, double cutoff, double passband, double atten)
         {
-            var EvenTransitionWidth = passband / (sampleFreq / 2.0);
-            var EvenCutoffFrequency = cutoff / (sampleFreq / 2.0);
-            var OddCutoffFrequency = 0.1;
-            var PassbandRipple = atten;
-            var result = MathNet.Filtering.Butterworth.IirCoefficients.HighPass(EvenCutoffFrequency,
-                                                                            EvenTransitionWidth, OddCutoffFrequency,
-                                                                            PassbandRipple);
+            var passbandFrequency = passband / (sampleFreq / 2.0);
+            var stopbandFrequency = cutoff / (sampleFreq / 2.0);
+            var passbandRipple = 0.1;
+            var result = MathNet.Filtering.Butterworth.IirCoefficients.HighPass(stopbandFrequency,
+                                                                            passbandFrequency, passbandRipple,
+                                                                            atten);
             List<double> tmp = new List<double>();
             foreach (var each in result.numerator)
                 tmp.Add(each);
             foreach (var each in result.denominator)
                 tmp.Add(each);
-            var filter = new OnlineIirFilter(tmp.ToArray());
-            return filter;
+            return new OnlineIirFilter(tmp.ToArray());
         }
         public static OnlineFilter get_passbandIIR(int sampleFreq, double start, double transitionLo, double stop, double transitionHi, double stopBandAttenuation = 20)
         {
-            var EvenFrequency1 = start / (sampleFreq / 2.0);
-            var EvenFrequency2 = stop / (sampleFreq / 2.0);
+            var startFrequency = start / (sampleFreq / 2.0);
+            var stopFrequency = stop / (sampleFreq / 2.0);
             transitionLo /= (sampleFreq / 2.0);
             transitionHi /= (sampleFreq / 2.0);
-            var OddFrequency = 0.1;
+            var passbandRipple = 0.1;
             // The upper edge is passed as Math.Min(1, ...), so it is never above 1, which is
             // Nyquist after normalisation.
-            var result = MathNet.Filtering.Butterworth.IirCoefficients.BandPass(EvenFrequency1, EvenFrequency1 + transitionLo,
-                                                                            EvenFrequency2, Math.Min(1, transitionHi + EvenFrequency2),
-                                                                            OddFrequency, stopBandAttenuation);
+            var result = MathNet.Filtering.Butterworth.IirCoefficients.BandPass(startFrequency, startFrequency + transitionLo,
+                                                                            stopFrequency, Math.Min(1, transitionHi + stopFrequency),
+                                                                            passbandRipple, stopBandAttenuation);
             List<double> tmp = new List<double>();
             foreach (var each in result.numerator)
                 tmp.Add(each);
             foreach (var each in result.denominator)
                 tmp.Add(each);
-            var filter = new OnlineIirFilter(tmp.ToArray());
-            return filter;
+            return new OnlineIirFilter(tmp.ToArray());
         }
         public static OnlineFilter get_stopbandIIR(int sampleFreq, double start, double transitionLo, double stop, double transitionHi, double stopBandAttenuation = 20)
         {
-            var EvenFrequency1 = start / (sampleFreq / 2.0);
-            var EvenFrequency2 = stop / (sampleFreq / 2.0);
+            var startFrequency = start / (sampleFreq / 2.0);
+            var stopFrequency = stop / (sampleFreq / 2.0);
             transitionLo /= (sampleFreq / 2.0);
             transitionHi /= (sampleFreq / 2.0);
-            var OddFrequency = 0.1;
-            var result = MathNet.Filtering.Butterworth.IirCoefficients.BandStop(EvenFrequency1, EvenFrequency1 + transitionLo,
-                                                                            EvenFrequency2, Math.Min(1, transitionHi + EvenFrequency2),
-                                                                            OddFrequency, stopBandAttenuation);
+            var passbandRipple = 0.1;
+            var result = MathNet.Filtering.Butterworth.IirCoefficients.BandStop(startFrequency, startFrequency + transitionLo,
+                                                                            stopFrequency, Math.Min(1, transitionHi + stopFrequency),
+                                                                            passbandRipple, stopBandAttenuation);
             List<double> tmp = new List<double>();
             foreach (var each in result.numerator)
                 tmp.Add(each);
             foreach (var each in result.denominator)
                 tmp.Add(each);
-            var filter = new OnlineIirFilter(tmp.ToArray());
-            return filter;
+            return new OnlineIirFilter(tmp.ToArray());
         }
     } 
 }
