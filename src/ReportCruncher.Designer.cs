@@ -24,7 +24,7 @@ namespace Wave {
 			this.progress.Controls.Add(this.lblStatus);
 		}
 
-		private void grid_CellContentClick(object sender, System.Windows.Forms.DataGridViewCellEventArgs e) {
+		private void grid_CellDoubleClick(object sender, System.Windows.Forms.DataGridViewCellEventArgs e) {
 			System.Windows.Forms.DataGridViewCell cell = null;
 			string type = "";
 
@@ -213,7 +213,7 @@ namespace Wave {
 		private Dictionary<string, object> GetAllPermutations(string outputDir) {
 			Dictionary<string, object> reports = new Dictionary<string, object>();
 
-			int filename = 1;
+			int reportNumber = 1;
 			if (this.ckAllPermutations.Checked) {
 				foreach (System.Windows.Forms.DataGridViewRow row in this.grid.Rows) {
 					string left = row.Cells[0].Value as string;
@@ -230,7 +230,7 @@ namespace Wave {
 							continue;
 						}
 
-						string path = System.IO.Path.Combine(outputDir, string.Format("DeltaWave-Report-{0}.html", filename++));
+						string path = System.IO.Path.Combine(outputDir, string.Format("DeltaWave-Report-{0}.html", reportNumber++));
 						reports[left.ToLower() + "|" + right.ToLower()] = path;
 					}
 				}
@@ -247,7 +247,7 @@ namespace Wave {
 						continue;
 					}
 
-					string path = System.IO.Path.Combine(outputDir, string.Format("DeltaWave-Report-{0}.html", filename++));
+					string path = System.IO.Path.Combine(outputDir, string.Format("DeltaWave-Report-{0}.html", reportNumber++));
 					reports[left.ToLower() + "|" + right.ToLower()] = path;
 				}
 			}
@@ -318,7 +318,7 @@ namespace Wave {
 			this.grid.ShowEditingIcon = false;
 			this.grid.Size = new System.Drawing.Size(747, 370);
 			this.grid.TabIndex = 0;
-			this.grid.CellDoubleClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.grid_CellContentClick);
+			this.grid.CellDoubleClick += new System.Windows.Forms.DataGridViewCellEventHandler(this.grid_CellDoubleClick);
 			this.Ref.AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill;
 			this.Ref.HeaderText = "Reference";
 			this.Ref.Name = "Ref";

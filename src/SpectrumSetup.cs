@@ -116,7 +116,7 @@ namespace Wave
         {
             for (int i = 0; i < pv.Model.Series.Count; i++)
             {
-                Series s = pv.Model.Series[i] as Series;
+                Series s = pv.Model.Series[i];
                 if ((s.Tag as string) == name)
                 {
                     return s.IsVisible;

@@ -52,7 +52,7 @@ namespace Wave
             InitializeComponent();
         }
 
-        private void SpectrumSetup_Load(object sender, EventArgs e)
+        private void WavePlotSetup_Load(object sender, EventArgs e)
         {
             // Takes the font of the first open form so the dialog text matches the main window.
             this.Font = System.Windows.Forms.Application.OpenForms[0].Font;
@@ -70,8 +70,7 @@ namespace Wave
 
             foreach (KeyValuePair<string, Result> kvp in results)
             {
-                Result r = kvp.Value;
-                AddResult(kvp.Key, r);
+                AddResult(kvp.Key, kvp.Value);
             }
             for (int i = 0; i < lbOverlay.Items.Count; i++)
             {
@@ -110,7 +109,7 @@ namespace Wave
         {
             for (int i = 0; i < pv.Model.Series.Count; i++)
             {
-                Series s = pv.Model.Series[i] as Series;
+                Series s = pv.Model.Series[i];
                 if ((s.Tag as string) == name)
                 {
                     return s.IsVisible;
@@ -287,7 +286,7 @@ namespace Wave
             this.ShowInTaskbar = false;
             this.StartPosition = System.Windows.Forms.FormStartPosition.Manual;
             this.Text = "Waveform Overlay";
-            this.Load += new System.EventHandler(this.SpectrumSetup_Load);
+            this.Load += new System.EventHandler(this.WavePlotSetup_Load);
             this.VisibleChanged += new System.EventHandler(this.WavePlotSetup_VisibleChanged);
             this.ResumeLayout(false);
         }
