@@ -20,11 +20,11 @@ namespace Wave
         /// <returns>Random integer</returns>
         public static int GetNext()
         {
-            byte[] bit = new byte[4];
-            generator.GetBytes(bit);
+            byte[] bytes = new byte[4];
+            generator.GetBytes(bytes);
             // All 32 bits are random, so the result covers the whole signed range, including
             // negative values and int.MinValue.
-            return BitConverter.ToInt32(bit, 0);
+            return BitConverter.ToInt32(bytes, 0);
         }
 
         /// <summary>
@@ -33,9 +33,9 @@ namespace Wave
         /// <returns>Random unsgined integer</returns>
         public static uint GetNextUnsigned()
         {
-            byte[] bit = new byte[4];
-            generator.GetBytes(bit);
-            return BitConverter.ToUInt32(bit, 0);
+            byte[] bytes = new byte[4];
+            generator.GetBytes(bytes);
+            return BitConverter.ToUInt32(bytes, 0);
         }
 
         /// <summary>
@@ -44,9 +44,9 @@ namespace Wave
         /// <returns>Random decimal</returns>
         public static double GetNextDouble()
         {
-            byte[] bit = new byte[8];
-            generator.GetBytes(bit);
-            var z = BitConverter.ToUInt64(bit, 0);
+            byte[] bytes = new byte[8];
+            generator.GetBytes(bytes);
+            var z = BitConverter.ToUInt64(bytes, 0);
             // Scales the 64 random bits by 2^64 to get a fraction. For example, z = 2^63 gives
             // 0.5.
             return z / (1 + (double)ulong.MaxValue);

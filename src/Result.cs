@@ -138,8 +138,7 @@ namespace Wave {
     }
     public static Result LoadXML(string xml) {
       try {
-        var r = SerializeObj.DeSerializeObjectXML<Result>(xml);
-        return r;
+        return SerializeObj.DeSerializeObjectXML<Result>(xml);
       }
       catch (Exception e) {
         WaveForm.Show("Error loading file:\r\n {0}".Fmt(e.ToString()), WaveForm.AppName);
@@ -174,20 +173,18 @@ namespace Wave {
     }
     private const int MAX_WIDTH = 20;
     private string shortPath(string s) {
-      string partial = s;
-      int last = partial.LastIndexOf('\\');
+      int last = s.LastIndexOf('\\');
       // A path with no backslash is returned unchanged.
-      if (last < 0) return partial;
-      string end = partial.Substring(last,partial.Length-last);
-      string trimm = "\\...";
+      if (last < 0) return s;
+      string end = s.Substring(last,s.Length-last);
+      string ellipsis = "\\...";
       // The front part is sized so that front, "\..." and the file name add up to at most
       // MAX_WIDTH characters. For "C:\music\song.wav", the name "\song.wav" is 9 characters and
       // the marker is 4, which leaves 7: "C:\musi\...\song.wav". A long file name drops the front
       // completely.
-      int frontLength = Math.Max(0, Math.Min(last, MAX_WIDTH - (end.Length + trimm.Length)));
-      string front = partial.Substring(0, frontLength);
-      string trimmedPath = front + trimm + end;
-      return trimmedPath;
+      int frontLength = Math.Max(0, Math.Min(last, MAX_WIDTH - (end.Length + ellipsis.Length)));
+      string front = s.Substring(0, frontLength);
+      return front + ellipsis + end;
     }
     public string ShortName() {
       return shortPath(file1) + " | " + shortPath(file2);

@@ -74,7 +74,7 @@ namespace Wave
                         // The buffer is copied so the background transform reads a stable snapshot
                         // while Add keeps overwriting fftBuffer from position zero.
                         var fftB = this.fftBuffer.Clone() as double[];
-                        Task Fft = new Task(() =>
+                        Task fftTask = new Task(() =>
                         {
                             // A zero timeout skips this frame when a previous transform still
                             // holds the lock, so slow transforms drop frames rather than queue up.
@@ -91,7 +91,7 @@ namespace Wave
 
                             }
                         });
-                        Fft.Start();
+                        fftTask.Start();
                     }
                     // A full buffer is discarded without a transform when the 400 ms interval has
                     // not yet passed.
