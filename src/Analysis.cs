@@ -407,7 +407,6 @@ namespace Wave
             double[] agg = new double[size / 2];
             double[] agg2 = new double[size / 2];
 
-            var wlap = settings.FFTWindowCOLA(wtype, 0, 1000 * 1000);
             // The outputs are cleared up front; ComputePKMetric replaces them.
             res1 = null; res2 = null; erbs = null;
 
@@ -473,7 +472,6 @@ namespace Wave
             double[] agg = new double[size / 2];
             double[] agg2 = new double[size / 2];
 
-            var wlap = settings.FFTWindowCOLA(wtype, 0, 1000 * 1000);
             using (var tempIn = new AlignedArray<double>(32, size))
             using (var tempOut = new AlignedArray<Complex>(32, (size / 2 + 1)))
             using (var otempIn = new AlignedArray<double>(32, size))
