@@ -86,30 +86,38 @@ namespace Wave
 
             // Without the original reference spectrum, none of this result's rows are listed, even
             // if its other spectra exist.
-            if (r.file1_spectrumOriginal != null && r.file1_spectrumOriginal.Arr != null && r.file1_spectrumOriginal.Arr.Length > 0)
+            if (HasData(r.file1_spectrumOriginal))
             {
                 lbOverlay.Items.Add(new item() { name = key + ": Original Reference", result = r.file1_spectrumOriginal });
-                if (r.file2_spectrumOriginal != null && r.file2_spectrumOriginal.Arr != null && r.file2_spectrumOriginal.Arr.Length > 0)
+                if (HasData(r.file2_spectrumOriginal))
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Original Comparison", result = r.file2_spectrumOriginal });
                 }
-                if (r.file1_spectrumMatched != null && r.file1_spectrumMatched.Arr != null && r.file1_spectrumMatched.Arr.Length > 0)
+                if (HasData(r.file1_spectrumMatched))
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Matched Reference", result = r.file1_spectrumMatched });
                 }
-                if (r.file2_spectrumMatched != null && r.file2_spectrumMatched.Arr != null && r.file2_spectrumMatched.Arr.Length > 0)
+                if (HasData(r.file2_spectrumMatched))
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Matched Comparison", result = r.file2_spectrumMatched });
                 }
-                if (r.file1_spectrumDelta != null && r.file1_spectrumDelta.Arr != null && r.file1_spectrumDelta.Arr.Length > 0)
+                if (HasData(r.file1_spectrumDelta))
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Spectrum of Delta", result = r.file1_spectrumDelta });
                 }
-                if (r.file1_deltaSpectrum != null && r.file1_deltaSpectrum.Arr != null && r.file1_deltaSpectrum.Arr.Length > 0)
+                if (HasData(r.file1_deltaSpectrum))
                 {
                     lbOverlay.Items.Add(new item() { name = key + ": Delta of Spectra", result = r.file1_deltaSpectrum });
                 }
             }
+        }
+
+        /// <summary>
+        /// A spectrum is listed only when it holds values; one never computed has no array.
+        /// </summary>
+        private static bool HasData(ArrayDouble spectrum)
+        {
+            return spectrum != null && spectrum.Arr != null && spectrum.Arr.Length > 0;
         }
 
         bool IsOverlayVisible(PlotView pv, string name)
