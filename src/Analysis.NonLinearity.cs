@@ -134,7 +134,6 @@ namespace Wave
                 }
                 NonLinearity.Arr = NL;
                 NLCount = 1;
-                NLBinCount = null;
             }
 
             /// <summary>

@@ -78,10 +78,6 @@ namespace Wave
 
             // Starts the side lobe search two ENBW widths below the tone bin, or at bin 0.
             double first_bin = Math.Max(0, bin - e * 2);
-            double h1 = window_spectrum[(int)first_bin];
-
-            double h = h1 - window_spectrum[bin];
-            
             double side_lobe = window_spectrum[(int)first_bin];
 
 
@@ -119,7 +115,7 @@ namespace Wave
                 }
             }
 
-            h = side_lobe - window_spectrum[bin];
+            double h = side_lobe - window_spectrum[bin];
 
             int cnt = 0;
             for (int i = 1; i < maxPos; i++)
